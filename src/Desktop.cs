@@ -68,7 +68,6 @@ namespace StreamStage {
         }
         using (ContextMenuStrip menu = new ContextMenuStrip())
         using (NotifyIcon icon = new NotifyIcon()) {
-          EventHandler watchProcess = null;
           using (Timer processWatch = new Timer()) {
             menu.Items.Add("打开" + Title, null, delegate { OpenWindow(); });
             menu.Items.Add("结束分享并退出", null, delegate { quitting = true; Application.Exit(); });
@@ -76,7 +75,7 @@ namespace StreamStage {
             icon.Text = Title; icon.ContextMenuStrip = menu; icon.Visible = true;
             icon.DoubleClick += delegate { OpenWindow(); };
             processWatch.Interval = 350;
-            processWatch.Tick += watchProcess = delegate {
+            processWatch.Tick += delegate {
               // WaitOne(0) also resets the auto-reset event, so each signal from another launch
               // opens the window once.
               if (bringForward.WaitOne(0)) OpenWindow();
