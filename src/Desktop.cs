@@ -106,10 +106,10 @@ namespace StreamStage {
     /// bind that port.
     /// </summary>
     static int AvailablePort() {
-      TcpListener all = new TcpListener(IPAddress.Loopback, 0);
-      all.Start();
-      try { return ((IPEndPoint)all.LocalEndpoint).Port; }
-      finally { all.Stop(); }
+      TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+      listener.Start();
+      try { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+      finally { listener.Stop(); }
     }
     static void StartService(int port) {
       string node = Path.Combine(Folder, "runtime", "node.exe");
