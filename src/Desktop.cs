@@ -27,8 +27,8 @@ namespace StreamStage {
     [STAThread]
     static int Main(string[] args) {
       Application.EnableVisualStyles();
-      bool verify = args.Length == 1 && args[0] == "--verify-ui";
-      bool quietVerify = verify || args.Length == 1 && args[0] == "--verify";
+      bool verifyUi = args.Length == 1 && args[0] == "--verify-ui";
+      bool quietVerify = verifyUi || args.Length == 1 && args[0] == "--verify";
       int port = DefaultPort;
       // Self-check modes take a free loopback port, so they never clash with a sender already
       // running on the default port.
@@ -51,7 +51,7 @@ namespace StreamStage {
       if (!created && !quietVerify) { bringForward.Set(); return 0; }
       try {
         StartService(port);
-        if (verify) {
+        if (verifyUi) {
           using (StageWindow probe = new StageWindow(Title, Role, url, true, null)) {
             Application.Run(probe);
             // Exit code 0 only when the hidden window's page check passed.
